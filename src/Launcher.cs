@@ -99,7 +99,7 @@ namespace QuavoLia {
 			});
 			status = (s, n) => progress.Report(Tuple.Create(s, n));
 			try {
-				var updater = new Updater("http://203.0.113.10:8090/", home, AppDomain.CurrentDomain.BaseDirectory, status);
+				var updater = new Updater(Updater.Official, home, AppDomain.CurrentDomain.BaseDirectory, status);
 				edition = await System.Threading.Tasks.Task.Run(() => updater.Run());
 				var news = Get<StackPanel>("News");
 				news.Children.Clear();
