@@ -99,16 +99,15 @@ namespace QuavoLia.Tests {
 		[Fact]
 		public void RefusesForgedOrIncompleteReleases() {
 			Server.Publish(client, 2, site, null);
-			var envelope = XElement.Load(Path.Combine(site, "release.xml"));
-			var forged = Encoding.UTF8.GetString(Convert.FromBase64String((string)envelope.Element("data"))).Replace("version=\"2\"", "version=\"9\"");
-			envelope.Element("data").Value = Convert.ToBase64String(Encoding.UTF8.GetBytes(forged));
-			envelope.Save(Path.Combine(site, "release.xml"));
-			Assert.Equal("Esta publicação não tem assinatura válida do QuavoLia.", Refusal<InvalidDataException>("forjada"));
-
-			Server.Publish(client, 2, site, null);
 			Run("anterior");
 			Server.Publish(client, 1, site, null);
 			Assert.Equal("A distribuição retornou uma versão anterior à instalada.", Refusal<InvalidDataException>("anterior"));
+
+			var envelope = XElement.Load(Path.Combine(site, "release.xml"));
+			var forged = Encoding.UTF8.GetString(Convert.FromBase64String((string)envelope.Element("data"))).Replace("version=\"1\"", "version=\"9\"");
+			envelope.Element("data").Value = Convert.ToBase64String(Encoding.UTF8.GetBytes(forged));
+			envelope.Save(Path.Combine(site, "release.xml"));
+			Assert.Equal("Esta publicação não tem assinatura válida do QuavoLia.", Refusal<InvalidDataException>("forjada"));
 
 			Write("outros/x.txt", "fora");
 			Server.Publish(client, 1, site, null);

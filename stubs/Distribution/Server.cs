@@ -77,7 +77,7 @@ namespace Distribution {
 						var context = listener.GetContext();
 						var path = context.Request.Url.AbsolutePath;
 						Console.WriteLine(path);
-						var file = Path.Combine(folder, Uri.UnescapeDataString(path).TrimStart('/'));
+						var file = Path.Combine(folder, path.TrimStart('/'));
 						if (File.Exists(file)) {
 							var bytes = File.ReadAllBytes(file);
 							context.Response.ContentLength64 = bytes.Length;
