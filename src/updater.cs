@@ -46,9 +46,9 @@ namespace QuavoLia
   }
   XElement Verify(byte[] envelope)
   {
-   var sel = Xml(envelope);
-   byte[] data = Convert.FromBase64String((string)sel.Element("data"));
-   byte[] sig = Convert.FromBase64String((string)sel.Element("signature"));
+   var signed = Xml(envelope);
+   byte[] data = Convert.FromBase64String((string)signed.Element("data"));
+   byte[] sig = Convert.FromBase64String((string)signed.Element("signature"));
    using(var rsa=new RSACryptoServiceProvider()) using(var key=new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream("quavolia.public")))
    {
     rsa.PersistKeyInCsp = false;
@@ -146,7 +146,7 @@ namespace QuavoLia
    Directory.CreateDirectory(staging); bool changed=false;
    try {
     var packs=release.Elements("pack").ToList(); var seen=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-    var reusable=new Dictionary<XElement,HashSet<string>>(); int total=packs.Sum(p=>p.Elements("f").Count()); int checkedCount=0;
+    var downloads=new Dictionary<XElement,HashSet<string>>(); int total=packs.Sum(p=>p.Elements("f").Count()); int checkedCount=0;
     if(total==0) throw new InvalidDataException("Publicação vazia.");
     bool hasCompleteInstall=Directory.Exists(folder);
     foreach(var pack in packs)
@@ -176,15 +176,15 @@ namespace QuavoLia
       // Example: 48 of 120 files gives 48*40/120 = 16.
       if(checkedCount%24==0 || checkedCount==total) progress("Verificando arquivos  ·  "+checkedCount+" / "+total,checkedCount*40/total);
      }
-     if(missing.Count>0) reusable.Add(pack,missing);
+     if(missing.Count>0) downloads.Add(pack,missing);
     }
     if(!seen.Contains("init.lua") || !seen.Contains("otclient_gl.exe") || !seen.Contains("otclient_dx.exe")) throw new InvalidDataException("Client incompleto.");
     if(!hasCompleteInstall || changed)
     {
      // Offline, the update can only go ahead if every file is already available locally.
-     if(offline && reusable.Count>0) throw new IOException("A reparação requer conexão com a VPS.");
-     long downloaded=0,downloadSize=reusable.Keys.Sum(p=>(long)p.Attribute("size"));
-     foreach(var item in reusable)
+     if(offline && downloads.Count>0) throw new IOException("A reparação requer conexão com a VPS.");
+     long downloaded=0,downloadSize=downloads.Keys.Sum(p=>(long)p.Attribute("size"));
+     foreach(var item in downloads)
      {
       string id=(string)item.Key.Attribute("id"),archive=Path.Combine(staging,"download.tmp");
       progress("Baixando a atualização  ·  "+(downloaded/1048576)+" / "+(downloadSize/1048576)+" MB",40+(int)(50*downloaded/Math.Max(1,downloadSize)));
