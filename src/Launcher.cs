@@ -4,11 +4,13 @@ using System.IO;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using System.Xml.Linq;
 
 namespace QuavoLia {
 	public static class Launcher {
@@ -65,7 +67,7 @@ namespace QuavoLia {
 		}
 
 		static async void Server() {
-			var online = await System.Threading.Tasks.Task.Run(() => {
+			var online = await Task.Run(() => {
 				try {
 					using (var client = new TcpClient()) {
 						var waiting = client.BeginConnect("203.0.113.10", 7171, null, null);
@@ -87,20 +89,19 @@ namespace QuavoLia {
 
 		static async void Check(string home) {
 			var retry = Get<Button>("Retry");
-			var play = Get<Button>("GL");
+			var opengl = Get<Button>("GL");
 			var directx = Get<Button>("DX");
 			var state = Get<TextBlock>("State");
 			var bar = Get<ProgressBar>("Bar");
-			play.IsEnabled = directx.IsEnabled = retry.IsEnabled = false;
-			Action<string, int> status = null;
-			System.IProgress<System.Tuple<string, int>> progress = new System.Progress<System.Tuple<string, int>>(i => {
+			opengl.IsEnabled = directx.IsEnabled = retry.IsEnabled = false;
+			IProgress<Tuple<string, int>> progress = new Progress<Tuple<string, int>>(i => {
 				state.Text = i.Item1;
 				bar.Value = i.Item2;
 			});
-			status = (s, n) => progress.Report(Tuple.Create(s, n));
+			Action<string, int> status = (s, n) => progress.Report(Tuple.Create(s, n));
 			try {
 				var updater = new Updater(Updater.Official, home, AppDomain.CurrentDomain.BaseDirectory, status);
-				edition = await System.Threading.Tasks.Task.Run(() => updater.Run());
+				edition = await Task.Run(() => updater.Run());
 				var news = Get<StackPanel>("News");
 				news.Children.Clear();
 				foreach (var item in edition.Manifest.Elements("news")) {
@@ -115,7 +116,7 @@ namespace QuavoLia {
 					});
 					news.Children.Add(entry);
 				}
-				play.IsEnabled = directx.IsEnabled = true;
+				opengl.IsEnabled = directx.IsEnabled = true;
 			} catch (Exception failure) {
 				edition = null; bar.Value = 0;
 				state.Text = "Atualização indisponível. " + failure.Message;
@@ -123,5 +124,5 @@ namespace QuavoLia {
 		}
 	}
 
-	public sealed class Edition { public string Folder; public string Version; public System.Xml.Linq.XElement Manifest; public bool Offline; }
+	public sealed class Edition { public string Folder; public string Version; public XElement Manifest; public bool Offline; }
 }
